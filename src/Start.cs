@@ -134,6 +134,9 @@ namespace MelvoZa {
 			// The InitializeComponent() call is required for Windows Forms designer support.
 			//
 			InitializeComponent();
+			// Mono's NotifyIcon does not add itself to the container that it is given, so it
+			// would be left to its finalizer, which can hang the exit.
+			this.components.Add(this.notifyIcon);
 		}
 		
 		/// <summary>
