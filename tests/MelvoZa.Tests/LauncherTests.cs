@@ -134,7 +134,7 @@ namespace MelvoZa {
 				Assert.False(TitledWindowShown(false));
 			}
 			finally {
-				p.Kill();
+				if (!p.HasExited) p.Kill();
 				http.Stop();
 				mysql.Stop();
 			}
