@@ -275,7 +275,7 @@ namespace MelvoZa {
 		{
 			ResourceManager resManager = new ResourceManager("MelvoZa.Properties.Resources", this.GetType().Assembly);
 			string firefox = resManager.GetString("FirefoxPortable");
-			string httpport = resManager.GetString("HttpPort");
+			string httpport = this.httpport;
 			
 			string dirpath = Application.StartupPath.Replace('\\', '/');
 			dirpath += dirpath.EndsWith("/") ? "" : "/";

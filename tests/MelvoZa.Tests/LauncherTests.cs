@@ -166,23 +166,27 @@ namespace MelvoZa {
 				Assert.Equal("http://" + Dns.GetHostName() + ":80/", label.Text);
 			}
 			LayOut(true);
+			// With port 80 taken, the browser is opened again on the chosen port 81.
+			var http = new TcpListener(IPAddress.Any, 80);
+			http.Start();
 			Process p = Launch();
 			Process browser = null;
 			try {
 				WaitForCalls(3);
 				Tray("Down Return");
-				Assert.Equal("FirefoxPortable.exe localhost:80", WaitForCalls(4)[3]);
+				Assert.Equal("FirefoxPortable.exe localhost:81", WaitForCalls(4)[3]);
 				browser = Browser();
 				Tray("Down Return");
 				Assert.Equal(4, WaitForCalls(5).Length);
 				Tray("Down Down Return");
 				Assert.True(p.WaitForExit(10000));
-				Assert.Equal(new string[] { "xampp_cli.exe start apache", "xampp_cli.exe start mysql", "FirefoxPortable.exe localhost:80", "FirefoxPortable.exe localhost:80", "xampp_cli.exe stop apache", "xampp_cli.exe stop mysql" }, File.ReadAllLines(Calls));
+				Assert.Equal(new string[] { "xampp_cli.exe start apache", "xampp_cli.exe start mysql", "FirefoxPortable.exe localhost:81", "FirefoxPortable.exe localhost:81", "xampp_cli.exe stop apache", "xampp_cli.exe stop mysql" }, File.ReadAllLines(Calls));
 				Assert.True(browser.HasExited);
 			}
 			finally {
 				if (!p.HasExited) p.Kill();
 				if (browser != null && !browser.HasExited) browser.Kill();
+				http.Stop();
 			}
 		}
 		
