@@ -172,6 +172,7 @@ namespace MelvoZa {
 			}
 			
 			this.httpport = c_httpport.ToString();
+			this.toolStripMenuLabelAddress.Text = "http://" + Dns.GetHostName() + ":" + this.httpport + "/";
 			
 			int c_mysqlport = 1024;
 			int.TryParse(this.mysqlport, out c_mysqlport);
