@@ -250,6 +250,7 @@ namespace MelvoZa {
 				// The Close form stops both servers and exits the application.
 				Form f = new Close();
 				f.Show();
+				return;
 			}
 
 			// A browser failure is ignored, and the servers keep running in the tray.
