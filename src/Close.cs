@@ -25,7 +25,7 @@ namespace MelvoZa {
 			// 
 			this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
 			this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
-			this.BackgroundImage = ((System.Drawing.Bitmap)(Properties.Resources.logo_alrerio_close));
+			this.BackgroundImage = Properties.Resources.logo_alrerio_close;
 			this.BackgroundImageLayout = ImageLayout.Center;
 			this.ClientSize = new System.Drawing.Size(198, 122);
 			this.ControlBox = false;

@@ -81,7 +81,7 @@ namespace MelvoZa {
 			// 
 			// toolStripMenuItemFFP
 			// 
-			this.toolStripMenuItemFFP.Image = ((System.Drawing.Bitmap)(Properties.Resources.fireicon));
+			this.toolStripMenuItemFFP.Image = Properties.Resources.fireicon;
 			this.toolStripMenuItemFFP.Name = "toolStripMenuItemFFP";
 			this.toolStripMenuItemFFP.Size = new System.Drawing.Size(262, 22);
 			this.toolStripMenuItemFFP.Text = "Alrerio - NORMELIA-Mitarbeitergespräch anzeigen";
@@ -89,7 +89,7 @@ namespace MelvoZa {
 			// 
 			// toolStripMenuItemClose
 			// 
-			this.toolStripMenuItemClose.Image = ((System.Drawing.Bitmap)(Properties.Resources.beenden));
+			this.toolStripMenuItemClose.Image = Properties.Resources.beenden;
 			this.toolStripMenuItemClose.Name = "toolStripMenuItemClose";
 			this.toolStripMenuItemClose.Size = new System.Drawing.Size(262, 22);
 			this.toolStripMenuItemClose.Text = "Alrerio - NORMELIA-Mitarbeitergespräch beenden";
@@ -99,7 +99,7 @@ namespace MelvoZa {
 			// 
 			this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
 			this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
-			this.BackgroundImage = ((System.Drawing.Bitmap)(Properties.Resources.logo_alrerio));
+			this.BackgroundImage = Properties.Resources.logo_alrerio;
 			this.BackgroundImageLayout = ImageLayout.Center;
 			this.ClientSize = new System.Drawing.Size(192, 122);
 			this.ControlBox = false;
