@@ -277,12 +277,11 @@ namespace MelvoZa {
 		{
 			ResourceManager resManager = new ResourceManager("MelvoZa.Properties.Resources", this.GetType().Assembly);
 			string firefox = resManager.GetString("FirefoxPortable");
-			string httpport = this.httpport;
 			
 			string dirpath = Application.StartupPath.Replace('\\', '/');
 			dirpath += dirpath.EndsWith("/") ? "" : "/";
 			
-			startFirefox(dirpath + firefox + "/FirefoxPortable.exe", httpport);
+			startFirefox(dirpath + firefox + "/FirefoxPortable.exe", this.httpport);
 		}
 		
 		/// <summary>
