@@ -18,7 +18,7 @@ namespace MelvoZa {
 		
 			// The named mutex is taken at once. If it already existed, another instance is
 			// running, and this one exits.
-			Mutex mtex = new Mutex(true, "AlrerioUCheck", out instanceCountOne);
+			Mutex mutex = new Mutex(true, "AlrerioUCheck", out instanceCountOne);
 			if (instanceCountOne != true)
 			{
 				DialogResult r = MessageBox.Show("Alrerio - NORMELIA-Mitarbeitergespräch ist bereits gestartet. Zum Neustarten beenden Sie zunächst die laufende Instanz über das entsprechende Symbol im Infobereich der Taskleiste.\n\nSoll das Alrerio - NORMELIA-Mitarbeitergespräch angezeigt werden?", "Alrerio - NORMELIA-Mitarbeitergespräch", MessageBoxButtons.YesNo, MessageBoxIcon.Information);
@@ -40,7 +40,7 @@ namespace MelvoZa {
 			Application.Run(new Start());
 			// This keeps the mutex reachable until Application.Run returns, so it is not collected
 			// and released early.
-			GC.KeepAlive(mtex);
+			GC.KeepAlive(mutex);
 		}
 	}
 }
